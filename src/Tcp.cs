@@ -53,6 +53,7 @@ namespace bidderinfo
                 tcp_client.SendTimeout		=	TimeOut ;
                 tcp_client.Connect(server_name,PortNum); 
 
+                Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);	// EUC-JP を使えるようにする
                 Encoding	respond_encode	 = Encoding.GetEncoding("x-euc-jp");	//レスポンス文字コード
         
                 ns				=	tcp_client.GetStream(); 
