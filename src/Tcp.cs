@@ -153,6 +153,7 @@ namespace bidderinfo
                     {
                         str  = "URLからサーバー名を取得できませんでした。\r\n";
                         str += "http://***の形式であることを確認してください。";
+                        return str;
                     }
                 }
                 else
@@ -165,6 +166,7 @@ namespace bidderinfo
                     connectDone.Reset();
                     sendDone.Reset();
                     receiveDone.Reset();
+                    response	=	String.Empty;		// 前回の応答を返さないように消す
           
                     IPHostEntry	ipHost	=	Dns.Resolve(server_name);
                     IPAddress	ipAddress	=	ipHost.AddressList[0] ;

@@ -113,12 +113,13 @@ namespace bidderinfo
 				Assert.Equal("-1サーバーからのエラーレスポンスを受信しました。\r\nHTTP/1.0 404 Not Found", str);
 			}
 
-			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-			Assert.StartsWith("-1" + URLメッセージ, Tcp.Tcp_HttpConnect("127.0.0.1/", "", port, "", "", 3000));
-			Assert.False(listener.Pending());
-			listener.Stop();
+			int port;
+			using(Peer peer = new Peer(OK))
+			{
+				port = peer.Port;
+				Assert.StartsWith("-1" + URLメッセージ, Tcp.Tcp_HttpConnect("127.0.0.1/", "", port, "", "", 3000));
+				Assert.False(peer.Request.IsCompleted);
+			}
 
 			Assert.StartsWith(接続メッセージ, Tcp.Tcp_HttpConnect("http://127.0.0.1/", "", port, "", "", 3000));
 
@@ -128,6 +129,38 @@ namespace bidderinfo
 				Assert.StartsWith(接続メッセージ, Tcp.Tcp_HttpConnect("http://127.0.0.1/", "", peer.Port, "", "", 500));
 				Assert.True(DateTime.Now - start < TimeSpan.FromSeconds(5));
 			}
+		}
+
+		[Fact]
+		public async Task 非同期でGETとPOSTを送り応答をそのまま返す()
+		{
+			using(Peer peer = new Peer(OK))
+			{
+				Assert.Equal(OK, Tcp.Tcp_AsyncHttpConnect("http://127.0.0.1/index.html", "", peer.Port, "", "id=1", 3000));
+				Assert.Equal("GET http://127.0.0.1/index.html HTTP/1.0\nCookie: id=1\n\n", await peer.Request);
+			}
+			using(Peer peer = new Peer(OK))
+			{
+				Assert.Equal(OK, Tcp.Tcp_AsyncHttpConnect("http://127.0.0.1/post", "", peer.Port, "a=1&b=2", "", 3000));
+				Assert.Equal("POST http://127.0.0.1/post HTTP/1.0\nContent-Length: 7\n\na=1&b=2", await peer.Request);
+			}
+		}
+
+		[Fact]
+		public async Task 非同期の失敗は前回の応答を返さない()
+		{
+			using(Peer peer = new Peer(OK))
+			{
+				Assert.StartsWith(URLメッセージ, Tcp.Tcp_AsyncHttpConnect("bad", "", peer.Port, "", "", 3000));
+				Assert.False(peer.Request.IsCompleted);
+			}
+
+			using(Peer peer = new Peer(OK))
+			{
+				Assert.Equal(OK, Tcp.Tcp_AsyncHttpConnect("http://127.0.0.1/", "", peer.Port, "", "", 3000));
+				await peer.Request;
+			}
+			Assert.Equal("", Tcp.Tcp_AsyncHttpConnect("http://127.0.0.1/", "", 70000, "", "", 3000));
 		}
 	}
 }
