@@ -5,6 +5,7 @@ using System.Threading;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.IO;
+using System.Runtime.CompilerServices;
 
 
 namespace bidderinfo
@@ -125,6 +126,7 @@ namespace bidderinfo
             public	const	int	BufferSize = 1024	;
             public	byte[]	buffer		= new byte[BufferSize];
             public	StringBuilder	sb	= new StringBuilder()	;
+            public	Decoder	decoder	= Encoding.GetEncoding("x-euc-jp").GetDecoder();	// 受信の区切りをまたぐ文字も続けて読む
         }
 
         private	static	ManualResetEvent	connectDone	= new ManualResetEvent(false);
@@ -134,11 +136,13 @@ namespace bidderinfo
 
 
 
+        [MethodImpl(MethodImplOptions.Synchronized)]	// 静的なイベントと応答を共有するので、一度に一つずつ
         public static	string	Tcp_AsyncHttpConnect(string HttpUrl,string ProxyServer,int PortNum,
                                    string PostData,string Cookie,int TimeOut)
         {
                 string	server_name="";
                 String	send_str,str;
+                Socket	client	=	null;
            
                 if(ProxyServer=="")
                 {	
@@ -172,12 +176,13 @@ namespace bidderinfo
                     IPAddress	ipAddress	=	ipHost.AddressList[0] ;
                     IPEndPoint	remoteEP	=	new IPEndPoint(ipAddress,PortNum);
 
-                    Socket	client	=	new	Socket(AddressFamily.InterNetwork,SocketType.Stream,ProtocolType.Tcp);
+                    client	=	new	Socket(AddressFamily.InterNetwork,SocketType.Stream,ProtocolType.Tcp);
 
                     client.BeginConnect(remoteEP,
                         new	AsyncCallback(ConnectCallback),client);
 
-                    connectDone.WaitOne();					// コネクト完了するのを待つ
+                    if(TimeOut==0)	TimeOut	=	Timeout.Infinite;	// 同期版と同じく 0 は無制限
+                    if(!connectDone.WaitOne(TimeOut))	throw new TimeoutException();	// コネクト完了するのを待つ
 
                     if(PostData=="")
                     {
@@ -202,10 +207,10 @@ namespace bidderinfo
 					
                     Send(client,send_str);						// 送信
 		
-                    sendDone.WaitOne();							// 送信が完了するのを待つ	
+                    if(!sendDone.WaitOne(TimeOut))	throw new TimeoutException();	// 送信が完了するのを待つ	
 					
                     Receive(client);
-                    receiveDone.WaitOne();
+                    if(!receiveDone.WaitOne(TimeOut))	throw new TimeoutException();
 
                     Console.WriteLine("Response received : {0}",response);
 
@@ -216,6 +221,8 @@ namespace bidderinfo
                 catch(Exception e)
                 {
                     Console.WriteLine(e.ToString());
+                    client?.Close();
+                    response	=	"-1サーバーへの接続エラーです。\r\n";	// 失敗を成功に見せない
                 }
                 return response;
         }
@@ -248,6 +255,7 @@ namespace bidderinfo
         {
             try
             {
+                Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);	// 応答は EUC-JP
                 StateObject	state = new	StateObject() ;
                 state.workSocket	=	client ;
 
@@ -274,7 +282,8 @@ namespace bidderinfo
 
                 if (0 < bytRead)
                 {
-                    state.sb.Append(Encoding.ASCII.GetString(state.buffer,0,bytRead));
+                    char[]	chars	=	new char[state.decoder.GetCharCount(state.buffer,0,bytRead)];
+                    state.sb.Append(chars,0,state.decoder.GetChars(state.buffer,0,bytRead,chars,0));
 
                     client.BeginReceive(state.buffer,0,StateObject.BufferSize,0,new AsyncCallback(ReceiveCallback),state);
                 }

@@ -144,6 +144,14 @@ namespace bidderinfo
 				Assert.Equal(OK, Tcp.Tcp_AsyncHttpConnect("http://127.0.0.1/post", "", peer.Port, "a=1&b=2", "", 3000));
 				Assert.Equal("POST http://127.0.0.1/post HTTP/1.0\nContent-Length: 7\n\na=1&b=2", await peer.Request);
 			}
+
+			// EUC-JP の「日」を 1000 字。頭が 19 バイトなので 1024 バイト目で文字が切れる
+			byte[] head = Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\n\r\n");
+			byte[] body = new byte[2000];
+			for(int i = 0; i < body.Length; i += 2)
+				(body[i], body[i + 1]) = ((byte)0xC6, (byte)0xFC);
+			using(Peer peer = new Peer([.. head, .. body]))
+				Assert.Equal("HTTP/1.0 200 OK\r\n\r\n" + new string('日', 1000), Tcp.Tcp_AsyncHttpConnect("http://127.0.0.1/", "", peer.Port, "", "", 3000));
 		}
 
 		[Fact]
@@ -160,7 +168,24 @@ namespace bidderinfo
 				Assert.Equal(OK, Tcp.Tcp_AsyncHttpConnect("http://127.0.0.1/", "", peer.Port, "", "", 3000));
 				await peer.Request;
 			}
-			Assert.Equal("", Tcp.Tcp_AsyncHttpConnect("http://127.0.0.1/", "", 70000, "", "", 3000));
+			Assert.StartsWith(接続メッセージ, Tcp.Tcp_AsyncHttpConnect("http://127.0.0.1/", "", 70000, "", "", 3000));
+
+			int port;
+			using(Peer peer = new Peer(OK))
+				port = peer.Port;
+			Task<string> refused = Task.Run(() => Tcp.Tcp_AsyncHttpConnect("http://127.0.0.1/", "", port, "", "", 500));
+			Assert.True(refused.Wait(5000));
+			Assert.StartsWith(接続メッセージ, refused.Result);
+
+			// 応答しない相手を待つ間に別の呼び出しが来ても、互いの応答を取り違えない
+			using Peer silent = new Peer((byte[])null);
+			using Peer other = new Peer(OK);
+			Task<string> first = Task.Run(() => Tcp.Tcp_AsyncHttpConnect("http://127.0.0.1/", "", silent.Port, "", "", 1000));
+			await Task.Delay(300);
+			Task<string> second = Task.Run(() => Tcp.Tcp_AsyncHttpConnect("http://127.0.0.1/", "", other.Port, "", "", 3000));
+			Assert.True(Task.WaitAll([first, second], 5000));
+			Assert.StartsWith(接続メッセージ, first.Result);
+			Assert.Equal(OK, second.Result);
 		}
 	}
 }
