@@ -81,7 +81,7 @@ namespace bidderinfo
                     send_str	+=	"\n"+ PostData +"\n\n";
                 }
 
-                bdata = System.Text.Encoding.ASCII.GetBytes(send_str.ToCharArray()); //バイト変換
+                bdata = Encoding.ASCII.GetBytes(send_str); //バイト変換
                 ns.Write(bdata,0,bdata.Length);
 
                 return_str		=	sr.ReadLine();
