@@ -104,7 +104,7 @@ namespace bidderinfo
                 {
                     str		 =  "-1";
                     str     +=	"サーバーからのエラーレスポンスを受信しました。\r\n";
-                    str     +=	return_str.ToString();
+                    str     +=	return_str;
                     tcp_client.Close();
                     return str ;
                 }
